@@ -747,7 +747,7 @@ public class MessageThread : ComponentBase, IAsyncDisposable
 
             try
             {
-                await Hub.SendDirectMessageAsync(peerDeviceId, text, replyToMessageId: null, clientMessageId);
+                await Hub.SendDirectMessageAsync(peerDeviceId, text, senderLabel: null, clientMessageId);
             }
             catch (InvalidOperationException ex)
             {
@@ -973,7 +973,7 @@ public class MessageThread : ComponentBase, IAsyncDisposable
 
         try
         {
-            await Hub.SendDirectAttachmentAsync(peerDeviceId, descriptor, caption, replyToMessageId: null,
+            await Hub.SendDirectAttachmentAsync(peerDeviceId, descriptor, caption, senderLabel: null,
                 clientMessageId: clientMessageId);
         }
         catch (Exception ex)

@@ -441,7 +441,7 @@ public class Export : ComponentBase
                 LocalDevice.DeviceId == Guid.Empty ? null : LocalDevice.DeviceId,
                 historySource,
                 ChatExportService.GroupThreadsFrom(State),
-                createdUtc: null,
+                generatedAtUtc: null,
                 progress: progress,
                 new ChatExportPacer(null, null));
 

@@ -1,13 +1,5 @@
 using System.Net.Http.Json;
 using System.Text.Json;
-using ReusableBlazorComponents.Services;
-using SelviVia.Core.Auth;
-using SelviVia.Core.Contacts;
-using SelviVia.Core.Conversations;
-using SelviVia.Core.Crypto;
-using SelviVia.Core.Devices;
-using SelviVia.Core.Messages;
-using SelviVia.Core.Users;
 using SelviVia.Crypto;
 
 namespace SelviVia.Client.Services;

@@ -96,14 +96,14 @@ public static class ChatExportBuilder
             conversations.Sum(c => c.MessagesExported),
             conversations.Sum(c => c.MessagesNotExported),
             conversations.Sum(c => c.AttachmentsNotExported),
-            ReconciliationClean: !exportGaps.Concat(conversations.SelectMany(c => c.Gaps)).Any(g => !g.IsKnownLimit),
-            GapCounts: Tally(exportGaps.Concat(conversations.SelectMany(c => c.Gaps)).ToList()));
+            IsComplete: !exportGaps.Concat(conversations.SelectMany(c => c.Gaps)).Any(g => !g.IsKnownLimit),
+            GapsByKind: Tally(exportGaps.Concat(conversations.SelectMany(c => c.Gaps)).ToList()));
 
         return new ChatExportDocument(
             "selvivia.client-export",
             1,
             generatedAtUtc,
-            Producer: "SelviVia legacy stack (C# server + Blazor WASM module)",
+            SourceStack: "SelviVia legacy stack (C# server + Blazor WASM module)",
             deviceId,
             conversations,
             exportGaps,
@@ -196,7 +196,7 @@ public static class ChatExportBuilder
                 SenderDeviceId: null,
                 IsOwn: false,
                 Status: "unreadable",
-                Content: null,
+                Text: null,
                 Attachment: null,
                 Source: ChatExportSource.LocalStoreUnreadable,
                 MissingReason: ChatExportGapKind.LocalRecordUnreadable,
@@ -214,7 +214,7 @@ public static class ChatExportBuilder
             conversationId,
             label,
             MessageId: null,
-            MessageSentAtUtc: null,
+            SentAtUtc: null,
             SenderLabel: null,
             Detail: $"This conversation's index record ('{row.Key}') could not be read ({row.Detail}), " +
                 "so its name and last-activity time are unknown. Any messages under it are still below."))
@@ -254,7 +254,7 @@ public static class ChatExportBuilder
                 conversationId,
                 label,
                 MessageId: null,
-                MessageSentAtUtc: null,
+                SentAtUtc: null,
                 SenderLabel: null,
                 Detail: failure));
         }
@@ -319,9 +319,9 @@ public static class ChatExportBuilder
                 ChatExportGapKind.ConversationsNotEnumerable,
                 DescribeGap(ChatExportGapKind.ConversationsNotEnumerable),
                 ConversationId: null,
-                Label: null,
+                ConversationLabel: null,
                 MessageId: null,
-                MessageSentAtUtc: null,
+                SentAtUtc: null,
                 SenderLabel: null,
                 Detail:
                     "SelviVia has no server endpoint that lists a user's conversations — by design, " +
@@ -338,9 +338,9 @@ public static class ChatExportBuilder
                 ChatExportGapKind.ServerHistoryUnavailable,
                 DescribeGap(ChatExportGapKind.ServerHistoryUnavailable),
                 ConversationId: null,
-                Label: null,
+                ConversationLabel: null,
                 MessageId: null,
-                MessageSentAtUtc: null,
+                SentAtUtc: null,
                 SenderLabel: null,
                 Detail:
                     "The server's copy of history was not scanned during this export, so messages that " +
@@ -353,9 +353,9 @@ public static class ChatExportBuilder
             ChatExportGapKind.GroupHistoryNotPersisted,
             DescribeGap(ChatExportGapKind.GroupHistoryNotPersisted),
             ConversationId: null,
-            Label: null,
+            ConversationLabel: null,
             MessageId: null,
-            MessageSentAtUtc: null,
+            SentAtUtc: null,
             SenderLabel: null,
             Detail:
                 "Group threads are never written to this browser's encrypted store, and there is no " +
@@ -370,9 +370,9 @@ public static class ChatExportBuilder
                 ChatExportGapKind.LocalRecordUnreadable,
                 DescribeGap(ChatExportGapKind.LocalRecordUnreadable),
                 ConversationId: null,
-                Label: null,
+                ConversationLabel: null,
                 MessageId: null,
-                MessageSentAtUtc: null,
+                SentAtUtc: null,
                 SenderLabel: null,
                 Detail: $"Local record '{row.Key}' could not be read ({row.Detail})."));
         }
@@ -402,7 +402,7 @@ public static class ChatExportBuilder
             SenderDeviceId: bubble.SenderDeviceId,
             IsOwn: bubble.IsOwn,
             Status: bubble.Status.ToString(),
-            Content: content,
+            Text: content,
             attachment is null ? null : ToExportAttachment(attachment),
             source);
     }

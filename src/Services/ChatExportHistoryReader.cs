@@ -174,7 +174,7 @@ public sealed class ChatExportHistoryReader : IChatExportHistorySource, IDisposa
             IReadOnlyList<ChatMessageDto> batch;
             try
             {
-                batch = await _rest.GetConversationHistoryAsync(conversationId, before: before, take: PageLimit, ct).ConfigureAwait(false);
+                batch = await _rest.GetConversationHistoryAsync(conversationId, before: before, limit: PageLimit, ct).ConfigureAwait(false);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
@@ -272,13 +272,13 @@ public sealed class ChatExportHistoryReader : IChatExportHistorySource, IDisposa
             dto.SentAt,
             dto.SenderLabel,
             dto.SenderDeviceId,
-            IsOutgoing: false,
-            Direction: "Received",
-            PayloadText: payloadText,
+            IsOwn: false,
+            Status: "Received",
+            Text: payloadText,
             Attachment: historicalAttachment is null ? null : ChatExportBuilder.ToExportAttachment(historicalAttachment),
             Source: ChatExportSource.ServerBackfill,
-            GapKind: null,
-            GapDetail: null);
+            MissingReason: null,
+            MissingDetail: null);
     }
 
     /// <summary>
@@ -292,11 +292,11 @@ public sealed class ChatExportHistoryReader : IChatExportHistorySource, IDisposa
             dto.SentAt,
             dto.SenderLabel,
             dto.SenderDeviceId,
-            IsOutgoing: reason == ChatExportGapKind.OwnMessagePlaintextLost,
-            Direction: "not-exported",
-            PayloadText: null,
+            IsOwn: reason == ChatExportGapKind.OwnMessagePlaintextLost,
+            Status: "not-exported",
+            Text: null,
             Attachment: null,
             Source: ChatExportSource.NotRecovered,
-            GapKind: reason,
-            GapDetail: detail);
+            MissingReason: reason,
+            MissingDetail: detail);
 }

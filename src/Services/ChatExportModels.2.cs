@@ -10,6 +10,7 @@ public enum ChatExportSource
     ServerBackfill,
     InMemory,
     NotRecovered,
+    LocalStoreUnreadable,
 }
 
 public enum ChatExportConversationKind

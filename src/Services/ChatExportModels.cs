@@ -48,14 +48,15 @@ public sealed record ChatExportGap(
     int Count = 1)
 {
     /// <summary>
-    /// Only Truncated and Unreachable count as known limits; every other kind is a filter.
+    /// Only ConversationsNotEnumerable and GroupHistoryNotPersisted, the limits of the stack that
+    /// every export records, count as known limits; every other kind is a filter.
     /// </summary>
     public bool IsKnownLimit => IsKnownLimitKind(Kind);
 
     /// <summary>Whether a kind is one of the known limits rather than a filter.</summary>
     public static bool IsKnownLimitKind(ChatExportGapKind kind) => kind
-        is ChatExportGapKind.Truncated
-        or ChatExportGapKind.Unreachable;
+        is ChatExportGapKind.ConversationsNotEnumerable
+        or ChatExportGapKind.GroupHistoryNotPersisted;
 }
 
 /// <summary>Paces an export by handing the thread over once a time window has passed. The window starts at the floor and

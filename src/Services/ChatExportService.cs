@@ -96,10 +96,10 @@ namespace SelviVia.Client.Services
                         // so the conversation still exports from local copies and the reason
                         // reaches the document instead of being lost in the log.
                         serverScans[conversationId] = new ChatExportServerScan(
-                            conversationId, ServerMessageCount: 0,
-                            TheyMissWhatServerReturned: Array.Empty<ChatExportMessage>(),
-                            ServerNoLongerHas: Array.Empty<ChatExportMessage>(),
-                            ScanMessage: "The server's history for this conversation could not be read " +
+                            conversationId, ServerRowCount: 0,
+                            Recovered: Array.Empty<ChatExportMessage>(),
+                            NotRecovered: Array.Empty<ChatExportMessage>(),
+                            FailureDetail: "The server's history for this conversation could not be read " +
                                          $"({ex.GetType().Name}: {ex.Message}).");
                     }
                 }

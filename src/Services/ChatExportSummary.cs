@@ -1,5 +1,3 @@
-using SelviVia.Core.Contracts.Chat;
-
 namespace SelviVia.Client.Services;
 
 /// <summary>

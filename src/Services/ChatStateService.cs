@@ -444,6 +444,33 @@ public sealed partial class ChatStateService
     }
 
     /// <summary>
+    /// Make a direct conversation the one selection (a selected group is cleared), reset its
+    /// unread count and notify. Page-local; no server round-trip.
+    /// </summary>
+    public void Select(Guid conversationId)
+    {
+        SelectedConversationId = conversationId;
+        SelectedGroupId = null;
+        MarkConversationRead(conversationId);
+        OnChanged?.Invoke();
+    }
+
+    /// <summary>
+    /// Make a group the one selection (a selected direct conversation is cleared), reset the
+    /// group's unread count and notify. Page-local; no server round-trip.
+    /// </summary>
+    public void SelectGroup(Guid groupId)
+    {
+        SelectedGroupId = groupId;
+        SelectedConversationId = null;
+        if (_byGroup.TryGetValue(groupId, out var group))
+        {
+            _byGroup[groupId] = group with { UnreadCount = 0 };
+        }
+        OnChanged?.Invoke();
+    }
+
+    /// <summary>
     /// Optimistically append a message before the send round-trips. Status
     /// promotes to <see cref="MessageStatus.Delivered"/> on the matching
     /// local echo or stays <see cref="MessageStatus.Sending"/> if the send
@@ -943,7 +970,7 @@ public sealed partial class ChatStateService
         {
             try
             {
-                await _store.ForgetAllConversationsAsync(ct).ConfigureAwait(false);
+                await _store.ClearAllAsync(ct).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -1387,10 +1414,10 @@ public sealed partial class ChatStateService
                 // Also promote the stored pending row so a page reload
                 // doesn't replay the bubble as Sending / Failed.
                 _store?.PromotePendingToConfirmed(
-                    originalConversationId: convId,
-                    finalConversationId: msg.ConversationId,
+                    oldConversationId: convId,
+                    newConversationId: msg.ConversationId,
                     clientMessageId: cid,
-                    finalBubble: patched);
+                    confirmed: patched);
 
                 if (_byConversation.TryGetValue(msg.ConversationId, out var conv))
                 {
@@ -1472,7 +1499,7 @@ public sealed partial class ChatStateService
                 "Group send aborted: group {GroupId} has no peer devices besides our own.",
                 groupId);
             return new GroupSendResult(
-                ContentId: Guid.Empty,
+                ClientMessageId: Guid.Empty,
                 SenderDeviceId: ourDeviceId,
                 DeliveredRecipients: Array.Empty<Guid>(),
                 FailedRecipients: Array.Empty<Guid>(),
@@ -1815,7 +1842,7 @@ public sealed partial class ChatStateService
                 // The idle timer is reset before the await, so a slow send cannot let the timer
                 // fire during it.
                 ResetIdleStop(state, conversationId, peerUserId);
-                await _hub.SendTypingIndicatorAsync(peerUserId, isTyping: true, isUserInitiated: false, ct)
+                await _hub.SendTypingIndicatorAsync(peerUserId, isTyping: true, isGroup: false, ct)
                     .ConfigureAwait(false);
             }
             else
@@ -1829,7 +1856,7 @@ public sealed partial class ChatStateService
             state = new OutboundTypingState { LastSentAt = now };
             _outboundTyping[conversationId] = state;
             ResetIdleStop(state, conversationId, peerUserId);
-            await _hub.SendTypingIndicatorAsync(peerUserId, isTyping: true, isUserInitiated: false, ct)
+            await _hub.SendTypingIndicatorAsync(peerUserId, isTyping: true, isGroup: false, ct)
                 .ConfigureAwait(false);
         }
     }
@@ -1852,7 +1879,7 @@ public sealed partial class ChatStateService
         {
             state.IdleCts?.Cancel();
             state.IdleCts?.Dispose();
-            await _hub.SendTypingIndicatorAsync(peerUserId, isTyping: false, isUserInitiated: false, ct)
+            await _hub.SendTypingIndicatorAsync(peerUserId, isTyping: false, isGroup: false, ct)
                 .ConfigureAwait(false);
         }
     }
@@ -1887,7 +1914,7 @@ public sealed partial class ChatStateService
                 {
                     // CancellationToken.None is used because the caller's token belongs to an
                     // earlier keystroke and may have been cancelled long ago.
-                    await _hub.SendTypingIndicatorAsync(peerUserId, isTyping: false, isUserInitiated: false, CancellationToken.None)
+                    await _hub.SendTypingIndicatorAsync(peerUserId, isTyping: false, isGroup: false, CancellationToken.None)
                         .ConfigureAwait(false);
                 }
                 catch (Exception ex)

@@ -15,7 +15,7 @@ public sealed record DecryptedDirectMessage(
     Guid SenderDeviceId,
     Guid? RecipientDeviceId,
     string? SenderLabel,
-    string Plaintext,
+    string? Plaintext,
     DateTime SentAt,
     Guid? ClientMessageId,
     bool IsLocalEcho,
