@@ -103,7 +103,7 @@ public class ChatServerTests
     }
 
     [Fact]
-    public async Task GroupMessageReachesEveryOtherMemberDevice()
+    public async Task GroupMessageReachesEveryOtherMemberDeviceOfflineOnesOnConnect()
     {
         await using var server = await TestChatServer.StartAsync(
             "--Groups:0:Name=Team", "--Groups:0:Members:0=ann", "--Groups:0:Members:1=ben", "--Groups:0:Members:2=cat");
@@ -113,7 +113,8 @@ public class ChatServerTests
 
         await using var ann = await (await server.SignInAsync("ann")).StartAsync();
         await using var ben = await (await server.SignInAsync("ben")).StartAsync();
-        await using var cat = await (await server.SignInAsync("cat")).StartAsync();
+        await using var cat = await server.SignInAsync("cat");
+        await cat.Device.EnsureDeviceAsync(); // registered but offline until after the send
         await using var dan = await (await server.SignInAsync("dan")).StartAsync();
 
         var group = await ann.Rest.GetUserGroupAsync(groupId);
@@ -124,6 +125,7 @@ public class ChatServerTests
 
         var result = await ann.Hub.SendUserGroupMessageAsync(groupId, "hi team", peers);
         Assert.True(result.ServerCallMade);
+        Assert.True(await cat.Hub.ConnectAsync());
         foreach (var member in new[] { ben, cat })
         {
             var got = await TestChatClient.WaitForAsync(member.Group, m => m.ClientMessageId == result.ClientMessageId);

@@ -19,10 +19,10 @@ namespace SelviVia.Tests.Start;
 public class RegistrationTests
 {
     [Fact]
-    public void EveryInjectedTypeResolves()
+    public async Task EveryInjectedTypeResolves()
     {
-        using var provider = BuildHost();
-        using var scope = provider.CreateScope();
+        await using var provider = BuildHost();
+        await using var scope = provider.CreateAsyncScope();
 
         var injected = typeof(ChatStore).Assembly.GetTypes()
             .Where(t => typeof(IComponent).IsAssignableFrom(t) && !t.IsAbstract)
@@ -49,9 +49,9 @@ public class RegistrationTests
     }
 
     [Fact]
-    public void AliasesShareOneInstanceAndOptionsBind()
+    public async Task AliasesShareOneInstanceAndOptionsBind()
     {
-        using var provider = BuildHost();
+        await using var provider = BuildHost();
 
         Assert.Same(provider.GetRequiredService<DeviceProvisioningService>(), provider.GetRequiredService<IChatLocalDevice>());
         Assert.Same(provider.GetRequiredService<ChatStore>(), provider.GetRequiredService<IBrowserKv>());
