@@ -195,6 +195,11 @@ public sealed class ChatHubConnection : IAsyncDisposable
             throw new InvalidOperationException(
                 "Local chat device has not been provisioned yet — DeviceProvisioningService returned an empty device id.");
 
+        // Checked before the session bootstrap and the encryption, so a send while disconnected
+        // leaves session state untouched (otherwise the X3DH start is lost and a retry can't decrypt).
+        if (_hub is null || _hub.State != HubConnectionState.Connected)
+            throw new InvalidOperationException("Chat hub is not connected. Call ConnectAsync() before sending.");
+
         // First send to a peer: bootstrap a Signal session over the wire by
         // attaching the X3DH initial message to this SendDirectMessage call.
         // Done before encryption because X3DH mutates the local root key /
@@ -236,11 +241,6 @@ public sealed class ChatHubConnection : IAsyncDisposable
         // be matched to the echoed row.
         var resolvedClientMessageId = clientMessageId ?? Guid.NewGuid();
         var label = string.IsNullOrEmpty(senderLabel) ? "Me" : senderLabel;
-
-        // Checked only after the session and ciphertext exist; moving this check above the
-        // bootstrap would leave session state untouched when the hub is disconnected.
-        if (_hub is null || _hub.State != HubConnectionState.Connected)
-            throw new InvalidOperationException("Chat hub is not connected. Call ConnectAsync() before sending.");
 
         await _hub.SendAsync(
             "SendDirectMessage",

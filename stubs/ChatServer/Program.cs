@@ -1,6 +1,7 @@
 // Stand-in for the SelviVia backend (REST under api/v1/ and the SignalR hub /hubs/chat) and for the
 // CalroDor Passport sign-in (POST /passport/sign-in), neither of which is available. Written from the
-// module's callers; everything is kept in memory and lost when the process exits.
+// module's callers; everything is kept in memory and lost when the process exits. It also serves the
+// example host (example/), so one command starts everything.
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using ChatServer;
@@ -19,6 +20,8 @@ public partial class Program
     public static WebApplication BuildApp(string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
+        // Serves the example host's WebAssembly files from the build output in any environment.
+        builder.WebHost.UseStaticWebAssets();
 
         builder.Services.ConfigureHttpJsonOptions(o =>
             o.SerializerOptions.Converters.Add(new JsonStringEnumConverter(JsonNamingPolicy.CamelCase)));
@@ -31,12 +34,15 @@ public partial class Program
         var app = builder.Build();
         app.Services.GetRequiredService<ServerState>(); // seeds the groups now
 
+        app.UseBlazorFrameworkFiles();
+        app.UseStaticFiles();
         app.UseAuthentication();
         app.UseAuthorization();
 
         app.MapPassport();
         app.MapRestApi();
         app.MapHub<ChatHub>("/hubs/chat").RequireAuthorization();
+        app.MapFallbackToFile("index.html");
 
         return app;
     }

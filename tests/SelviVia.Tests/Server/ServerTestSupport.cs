@@ -1,14 +1,10 @@
 using System.Collections.Concurrent;
 using System.Net.Http.Json;
-using System.Security.Cryptography;
 using ChatServer;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.JSInterop;
 using SelviVia.Client.Services;
 using SelviVia.Crypto.Sessions;
-using SelviVia.Crypto.Stores;
 using SelviVia.Tests.Support;
 using Xunit;
 
@@ -37,11 +33,17 @@ internal sealed class TestChatServer : IAsyncDisposable
     /// <summary>Signs in through the stand-in Passport and builds a module client for a new browser.</summary>
     public async Task<TestChatClient> SignInAsync(string username)
     {
+        var session = await PassportSignInAsync(username);
+        return new TestChatClient(BaseUrl, session.AccessToken, session.UserId);
+    }
+
+    /// <summary>Signs in through the stand-in Passport: a new token for <paramref name="username"/>.</summary>
+    public async Task<SignInResponse> PassportSignInAsync(string username)
+    {
         using var http = new HttpClient();
         var resp = await http.PostAsJsonAsync(BaseUrl + "/passport/sign-in", new { username });
         resp.EnsureSuccessStatusCode();
-        var body = await resp.Content.ReadFromJsonAsync<SignInResponse>();
-        return new TestChatClient(BaseUrl, body!.AccessToken, body.UserId);
+        return (await resp.Content.ReadFromJsonAsync<SignInResponse>())!;
     }
 
     public async ValueTask DisposeAsync()
@@ -63,21 +65,15 @@ internal sealed class TestChatClient : IAsyncDisposable
     {
         Token = token;
         UserId = userId;
-        var configuration = new ConfigurationBuilder()
-            .AddInMemoryCollection(new Dictionary<string, string?> { ["Chat:ApiBaseUrl"] = baseUrl })
-            .Build();
-        var kv = new InMemoryBrowserKv();
         var services = new ServiceCollection();
         services.AddLogging();
-        services.AddSingleton<IPassportTokenProvider>(new FixedPassport(token));
-        services.AddSingleton<IJSRuntime>(new KvJsRuntime(kv));
-        services.AddSelviViaChat(configuration);
-        services.AddSingleton<IBrowserKv>(kv);
+        services.AddChatModule(baseUrl, token, new InMemoryBrowserKv());
         _services = services.BuildServiceProvider();
 
         Hub.OnDirectMessageReceived += m => Add(Direct, m);
         Hub.OnGroupMessageReceived += m => Add(Group, m);
         Hub.OnMessageReadByPeer += e => Add(Reads, e);
+        Hub.OnTypingIndicatorReceived += e => Add(Typing, e);
     }
 
     public string Token { get; }
@@ -89,6 +85,7 @@ internal sealed class TestChatClient : IAsyncDisposable
     public ConcurrentQueue<DecryptedDirectMessage> Direct { get; } = new();
     public ConcurrentQueue<DecryptedGroupMessage> Group { get; } = new();
     public ConcurrentQueue<PeerReadEvent> Reads { get; } = new();
+    public ConcurrentQueue<TypingIndicatorEvent> Typing { get; } = new();
 
     /// <summary>Registers the device's key bundle and connects the hub, as the /chat page does.</summary>
     public async Task<TestChatClient> StartAsync()
@@ -120,39 +117,5 @@ internal sealed class TestChatClient : IAsyncDisposable
     {
         queue.Enqueue(item);
         return Task.CompletedTask;
-    }
-
-    /// <summary>The host's Passport token provider, signed in with a fixed token.</summary>
-    private sealed class FixedPassport(string token) : IPassportTokenProvider
-    {
-        public Task<string?> GetAccessTokenAsync() => Task.FromResult<string?>(token);
-        public Task<bool> HasSessionAsync() => Task.FromResult(true);
-    }
-
-    /// <summary>Answers ChatStore's <c>dralatecChatStore.*</c> calls from the client's in-memory store.</summary>
-    private sealed class KvJsRuntime(IBrowserKv kv) : IJSRuntime
-    {
-        public ValueTask<TValue> InvokeAsync<TValue>(string identifier, object?[]? args) =>
-            InvokeAsync<TValue>(identifier, CancellationToken.None, args);
-
-        public async ValueTask<TValue> InvokeAsync<TValue>(string identifier, CancellationToken cancellationToken, object?[]? args)
-        {
-            var key = args is { Length: > 0 } ? args[0] as string : null;
-            object? result = identifier switch
-            {
-                "eval" => true,
-                "dralatecChatStore.getBytes" => await kv.GetBytesAsync(key!),
-                "dralatecChatStore.putBytes" => await Done(kv.PutBytesAsync(key!, (byte[])args![1]!)),
-                "dralatecChatStore.randomBytes" => RandomNumberGenerator.GetBytes((int)args![0]!),
-                _ => throw new NotSupportedException(identifier),
-            };
-            return result is TValue value ? value : default!;
-        }
-
-        private static async Task<object?> Done(Task task)
-        {
-            await task;
-            return null;
-        }
     }
 }
