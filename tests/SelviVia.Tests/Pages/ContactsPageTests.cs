@@ -27,10 +27,10 @@ public class ContactsPageTests
         var cut = alice.Render<Contacts>();
 
         cut.WaitForAssertion(() => Assert.Equal("bob", cut.Find(".contact-name").TextContent));
-        cut.Tab("Blocked");
+        await cut.Tab("Blocked");
         cut.Sees("No blocked contacts.");
         cut.Button("Back to chat").Click();
-        Assert.Equal("/chat", alice.Path);
+        cut.WaitForAssertion(() => Assert.Equal("/chat", alice.Path));
     }
 
     [Fact]
@@ -44,7 +44,7 @@ public class ContactsPageTests
         var cut = alice.Render<Contacts>();
         cut.Button("Start chat").Click();
 
-        Assert.Equal($"/chat?peer={bob.Device.DeviceId:D}&user={bob.UserId:D}&label=bob", alice.Path);
+        cut.WaitForAssertion(() => Assert.Equal($"/chat?peer={bob.Device.DeviceId:D}&user={bob.UserId:D}&label=bob", alice.Path));
     }
 
     [Fact]
@@ -61,12 +61,12 @@ public class ContactsPageTests
 
         cut.WaitForAssertion(() => Assert.Contains("Blocked: ", alice.Toasts));
         Assert.Equal(["Block contact?"], asked);
-        Assert.Empty(cut.FindAll(".contact-name"));
-        cut.Tab("Blocked");
-        cut.Sees("bob", "blocked");
+        cut.WaitForAssertion(() => Assert.Empty(cut.FindAll(".contact-name")));
+        await cut.Tab("Blocked");
+        cut.WaitForAssertion(() => Assert.Equal(["bob", "blocked"], cut.FindAll(".contact-row.blocked .contact-meta span").Select(s => s.TextContent)));
         cut.Button("Unblock").Click();
         cut.WaitForAssertion(() => Assert.Contains("Unblocked: ", alice.Toasts));
-        cut.Tab("Contacts");
+        await cut.Tab("Contacts");
         cut.WaitForAssertion(() => Assert.Equal("bob", cut.Find(".contact-name").TextContent));
     }
 
@@ -97,15 +97,16 @@ public class ContactsPageTests
         await using var alice = await Browser.SignInAsync(server, "alice");
         var cut = alice.Render<Contacts>();
 
-        cut.Tab("Find");
-        cut.Find("input[placeholder=Username]").Change(" bob ");
+        cut.Sees("No contacts yet");
+        await cut.Tab("Find");
+        await cut.Find("input[placeholder=Username]").ChangeAsync(new() { Value = " bob " });
         cut.Button("Find").Click();
         cut.Sees("@bob");
         cut.Button("Add").Click();
 
         cut.WaitForAssertion(() => Assert.Contains("Contact added: bob is now in your address book.", alice.Toasts));
         Assert.True(cut.Button("Already added").HasAttribute("disabled"));
-        cut.Tab("Contacts");
+        await cut.Tab("Contacts");
         cut.WaitForAssertion(() => Assert.Equal("bob", cut.Find(".contact-name").TextContent));
     }
 
@@ -117,16 +118,16 @@ public class ContactsPageTests
         await using var alice = await Browser.SignInAsync(server, "alice");
         var cut = alice.Render<Contacts>();
 
-        cut.Tab("Invite");
+        await cut.Tab("Invite");
         cut.Button("Create invite link").Click();
         cut.WaitForAssertion(() => Assert.Contains("Invite link created: Share it with the person you want to add.", alice.Toasts));
-        var link = cut.Find("input[readonly]").GetAttribute("value")!;
+        var link = cut.WaitForElement("input[readonly]").GetAttribute("value")!;
         Assert.StartsWith("http://localhost/chat/invite/", link);
         Assert.Equal("alice", (await bob.Rest.PreviewInviteAsync(Uri.UnescapeDataString(link.Split('/')[^1])))?.IssuerDisplayName);
         cut.Button("Copy link").Click();
 
+        cut.WaitForAssertion(() => Assert.Contains("Copied: ", alice.Toasts));
         Assert.Equal(link, alice.JSInterop.VerifyInvoke("navigator.clipboard.writeText").Arguments.Single());
-        Assert.Contains("Copied: ", alice.Toasts);
     }
 
     [Fact]
@@ -140,14 +141,14 @@ public class ContactsPageTests
         var cut = alice.Render<Contacts>();
 
         cut.Button("Start chat").Click();
-        Assert.Contains("No chat device yet: carol hasn't signed in to chat from any device yet. Once they do, you'll be able to start a conversation.", alice.Toasts);
+        cut.WaitForAssertion(() => Assert.Contains("No chat device yet: carol hasn't signed in to chat from any device yet. Once they do, you'll be able to start a conversation.", alice.Toasts));
         Assert.Equal("/", alice.Path);
 
-        cut.Tab("Find");
-        cut.Find("input[placeholder=Username]").Change("  ");
-        Assert.True(cut.Button("Find").HasAttribute("disabled"));
-        cut.Find("input[placeholder=Username]").Change("nobody");
+        await cut.Tab("Find");
+        await cut.Find("input[placeholder=Username]").ChangeAsync(new() { Value = "nobody" });
         cut.Button("Find").Click();
         cut.Sees("No discoverable user found by that exact username.");
+        await cut.Find("input[placeholder=Username]").ChangeAsync(new() { Value = "  " });
+        Assert.True(cut.Button("Find").HasAttribute("disabled"));
     }
 }

@@ -64,11 +64,12 @@ internal static class PageExtensions
     public static void Sees<T>(this IRenderedComponent<T> cut, params string[] texts) where T : IComponent =>
         cut.WaitForAssertion(() => Assert.All(texts, t => Assert.True(cut.Text().Contains(t), $"\"{t}\" not in: {cut.Text().ReplaceLineEndings(" ")}")));
 
-    /// <summary>Waits for the first button whose text contains <paramref name="label"/> or whose title is it.</summary>
+    /// <summary>Waits for the first button whose text contains <paramref name="label"/> or whose title is it
+    /// (tab headers, which Radzen also renders as buttons, are not counted: see <see cref="PageActions.Tab"/>).</summary>
     public static IElement Button<T>(this IRenderedComponent<T> cut, string label) where T : IComponent
     {
         IElement? found = null;
-        cut.WaitForAssertion(() => Assert.True((found = cut.FindAll("button")
+        cut.WaitForAssertion(() => Assert.True((found = cut.FindAll("button:not([role=tab])")
             .FirstOrDefault(b => b.GetAttribute("title") == label || b.TextContent.Contains(label))) is not null, $"No button {label} in: {cut.Text()}"));
         return found!;
     }
@@ -76,16 +77,10 @@ internal static class PageExtensions
 
 internal static class PageActions
 {
-    /// <summary>Clicks the tab headed <paramref name="label"/>.</summary>
-    public static void Tab<T>(this IRenderedComponent<T> cut, string label) where T : IComponent
-    {
-        var tab = cut.FindAll(".rz-tabview-nav li").First(t => t.TextContent.Contains(label));
-        foreach (var target in new[] { tab, tab.QuerySelector("a"), tab.QuerySelector("span") })
-        {
-            try { target?.Click(); return; }
-            catch (MissingEventHandlerException) { }
-        }
-    }
+    /// <summary>Clicks the tab headed <paramref name="label"/> (Radzen renders each header as a button with role "tab")
+    /// and waits until the switch, with the renders it causes, is done.</summary>
+    public static Task Tab<T>(this IRenderedComponent<T> cut, string label) where T : IComponent =>
+        cut.FindAll(".rz-tabview-nav [role=tab]").Single(t => t.QuerySelector(".rz-tabview-title")?.TextContent == label).ClickAsync(new());
 
     /// <summary>Answers every confirm dialog with <paramref name="answer"/>, recording the titles asked.</summary>
     public static List<string> AnswerDialogs(this Browser browser, bool answer)
@@ -104,14 +99,16 @@ internal static class PageActions
 internal static class RadioActions
 {
     /// <summary>Picks the radio item labelled <paramref name="label"/>.</summary>
-    public static void Pick<T>(this IRenderedComponent<T> cut, string label) where T : IComponent
-    {
-        var item = cut.FindAll(".rz-radio-btn").First(i => i.TextContent.Contains(label));
-        foreach (var target in new[] { item.QuerySelector(".rz-radiobutton-box"), item.QuerySelector(".rz-radiobutton"), item })
+    public static void Pick<T>(this IRenderedComponent<T> cut, string label) where T : IComponent =>
+        // Found and clicked inside the renderer's dispatcher, so no render can stale the handler in between.
+        cut.InvokeAsync(() =>
         {
-            try { target?.Click(); return; }
-            catch (MissingEventHandlerException) { }
-        }
-        throw new InvalidOperationException("No clickable radio " + label);
-    }
+            var item = cut.FindAll(".rz-radio-btn").First(i => i.TextContent.Contains(label));
+            foreach (var target in new[] { item.QuerySelector(".rz-radiobutton-box"), item.QuerySelector(".rz-radiobutton"), item })
+            {
+                try { target?.Click(); return; }
+                catch (MissingEventHandlerException) { }
+            }
+            throw new InvalidOperationException("No clickable radio " + label);
+        }).GetAwaiter().GetResult();
 }
