@@ -27,7 +27,7 @@ public class ChatPageTests
         cut.Sees("No conversation selected", "No conversations yet");
         Assert.DoesNotContain("Live chat connection is offline", cut.Text());
         cut.Button("Open contacts").Click();
-        Assert.Equal("/chat/contacts", alice.Path);
+        cut.WaitForAssertion(() => Assert.Equal("/chat/contacts", alice.Path));
     }
 
     [Fact]

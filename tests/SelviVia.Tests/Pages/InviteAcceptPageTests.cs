@@ -36,7 +36,7 @@ public class InviteAcceptPageTests
         var first = (await bob.Rest.CreateInviteAsync())!.Token;
         var cut = alice.Render<InviteAccept>(p => p.Add(x => x.Token, first));
         cut.Button("Cancel").Click();
-        Assert.Equal("/chat", alice.Path);
+        cut.WaitForAssertion(() => Assert.Equal("/chat", alice.Path));
         Assert.Empty(await bob.Rest.ListContactsAsync());
 
         await alice.Get<ChatRestClient>().AcceptInviteAsync(first);
@@ -45,7 +45,7 @@ public class InviteAcceptPageTests
         var known = alice.Render<InviteAccept>(p => p.Add(x => x.Token, second));
         known.Sees("bob is already in your address book — nothing to do.");
         known.Button("Open chat").Click();
-        Assert.Equal("/chat", alice.Path);
+        known.WaitForAssertion(() => Assert.Equal("/chat", alice.Path));
     }
 
     [Fact]
@@ -59,7 +59,7 @@ public class InviteAcceptPageTests
             var cut = alice.Render<InviteAccept>(p => p.Add(x => x.Token, token));
             cut.Sees("That invite link is invalid or has expired. Ask the sender for a new one.");
             cut.Button("Back to chat").Click();
-            Assert.Equal("/chat", alice.Path);
+            cut.WaitForAssertion(() => Assert.Equal("/chat", alice.Path));
         }
     }
 }

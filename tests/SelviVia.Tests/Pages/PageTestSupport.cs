@@ -50,6 +50,7 @@ internal sealed class Browser : BunitContext
             Get<NavigationManager>().NavigateTo($"/chat?peer={peer.Device.DeviceId}&user={peer.UserId}&label={label}");
         var cut = Render<ChatPage>();
         cut.WaitForAssertion(() => Assert.True(Get<ChatHubConnection>().IsConnected));
+        if (peer is not null) cut.WaitForElement("textarea");
         return cut;
     }
 }

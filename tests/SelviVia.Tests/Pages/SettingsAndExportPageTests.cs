@@ -26,9 +26,9 @@ public class SettingsAndExportPageTests
         cut.WaitForAssertion(() => Assert.Contains("Discoverability saved: Other users can now find you by your exact username.", alice.Toasts));
         Assert.Equal(alice.UserId, (await bob.Rest.LookupUsernameAsync("alice"))?.UserId);
         cut.Button("Export chat history").Click();
-        Assert.Equal("/chat/export", alice.Path);
+        cut.WaitForAssertion(() => Assert.Equal("/chat/export", alice.Path));
         cut.Button("Back to chat").Click();
-        Assert.Equal("/chat", alice.Path);
+        cut.WaitForAssertion(() => Assert.Equal("/chat", alice.Path));
     }
 
     [Fact]
@@ -100,7 +100,7 @@ public class SettingsAndExportPageTests
         Assert.Matches(@"^selvivia-export-\d{8}-\d{6}\.json$", (string)files[1][0]!);
         Assert.All(files, f => Assert.Contains("for the record", System.Text.Encoding.UTF8.GetString((byte[])f[2]!)));
         cut.Button("Back to chat").Click();
-        Assert.Equal("/chat", alice.Path);
+        cut.WaitForAssertion(() => Assert.Equal("/chat", alice.Path));
     }
 
     [Fact]
