@@ -232,9 +232,6 @@ public sealed class ChatHubConnection : IAsyncDisposable
                 peerDeviceId, senderDeviceId);
         }
 
-        // Encryption runs before the connection check at the next guard, so when the hub is down
-        // the exception is thrown after any X3DH bootstrap and ratchet step have already changed
-        // local session state.
         var (encrypted, header) = EncryptForSend(peerDeviceId, plaintext);
 
         // The same id is sent to the hub and returned to the caller, so an optimistic bubble can
