@@ -13,22 +13,8 @@ public sealed class WasmIdentityTrustStore : WasmStoreBase
     }
 
     /// <summary>Loads the recorded identities; an unreadable row is skipped.</summary>
-    public Task EnsureLoadedAsync(CancellationToken ct = default) => LoadOnceAsync(async () =>
-    {
-        foreach (var key in await Kv.ListKeysAsync(Prefix).ConfigureAwait(false))
-        {
-            if (!Guid.TryParse(key.AsSpan(Prefix.Length), out var peer)) continue;
-            var stored = await Kv.GetStringAsync(key).ConfigureAwait(false);
-            if (stored is null) continue;
-            try
-            {
-                _identities[peer] = Cipher.DecryptString(stored);
-            }
-            catch (Exception ex) when (StoreJson.IsUnreadable(ex))
-            {
-            }
-        }
-    }, ct);
+    public Task EnsureLoadedAsync(CancellationToken ct = default)
+        => LoadPeerRowsOnceAsync(Prefix, (peer, identity) => _identities[peer] = identity, ct);
 
     /// <summary>True when no identity is recorded for the peer yet, or the recorded one matches.</summary>
     internal bool IsTrusted(Guid peer, string identityKeyEd25519)

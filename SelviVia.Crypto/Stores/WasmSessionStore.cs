@@ -15,22 +15,8 @@ public sealed class WasmSessionStore : WasmStoreBase
     }
 
     /// <summary>Loads every stored session; an unreadable row is skipped (that peer needs a new handshake).</summary>
-    public Task EnsureLoadedAsync(CancellationToken ct = default) => LoadOnceAsync(async () =>
-    {
-        foreach (var key in await Kv.ListKeysAsync(Prefix).ConfigureAwait(false))
-        {
-            if (!Guid.TryParse(key.AsSpan(Prefix.Length), out var peer)) continue;
-            var stored = await Kv.GetStringAsync(key).ConfigureAwait(false);
-            if (stored is null) continue;
-            try
-            {
-                _sessions[peer] = StoreJson.Deserialize<SessionState>(Cipher.DecryptString(stored));
-            }
-            catch (Exception ex) when (StoreJson.IsUnreadable(ex))
-            {
-            }
-        }
-    }, ct);
+    public Task EnsureLoadedAsync(CancellationToken ct = default)
+        => LoadPeerRowsOnceAsync(Prefix, (peer, json) => _sessions[peer] = StoreJson.Deserialize<SessionState>(json), ct);
 
     internal SessionState? Get(Guid peer) => _sessions.GetValueOrDefault(peer);
 

@@ -49,6 +49,27 @@ public abstract class WasmStoreBase
     }
 
     /// <summary>
+    /// Loads once: decrypts every row keyed <paramref name="prefix"/> + a peer device id and hands it to
+    /// <paramref name="read"/>; an unreadable row is skipped.
+    /// </summary>
+    private protected Task LoadPeerRowsOnceAsync(string prefix, Action<Guid, string> read, CancellationToken ct) => LoadOnceAsync(async () =>
+    {
+        foreach (var key in await Kv.ListKeysAsync(prefix).ConfigureAwait(false))
+        {
+            if (!Guid.TryParse(key.AsSpan(prefix.Length), out var peer)) continue;
+            var stored = await Kv.GetStringAsync(key).ConfigureAwait(false);
+            if (stored is null) continue;
+            try
+            {
+                read(peer, Cipher.DecryptString(stored));
+            }
+            catch (Exception ex) when (StoreJson.IsUnreadable(ex))
+            {
+            }
+        }
+    }, ct);
+
+    /// <summary>
     /// Queues a write (fire and forget). A failure does not stop later writes; it is rethrown by the next
     /// <see cref="FlushAsync"/>.
     /// </summary>
