@@ -1390,6 +1390,9 @@ public sealed partial class ChatStateService
                         ConversationId = msg.ConversationId,
                     };
                 }
+                // The summary stored under the temporary key goes too, or every hydrate would
+                // bring it back as a second, empty conversation.
+                _ = _store?.ForgetConversationAsync(convId);
             }
             // Keep the selection on the re-keyed conversation.
             if (SelectedConversationId == convId)

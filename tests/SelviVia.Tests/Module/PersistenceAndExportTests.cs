@@ -90,6 +90,25 @@ public class PersistenceAndExportTests
     }
 
     [Fact]
+    public async Task A_chat_started_with_a_peer_is_hydrated_once_under_the_server_id_after_its_echo()
+    {
+        var kv = new InMemoryBrowserKv();
+        var store = new ChatPersistenceStore(kv, new FixedSecretKeyProvider());
+        var chat = new ChatStateService(store: store);
+        var (clientId, serverConvId) = (Guid.NewGuid(), Guid.NewGuid());
+        await chat.StartConversationWithAsync(PeerB, "bob", Guid.NewGuid());
+        chat.AppendOptimistic(PeerB, "hi bob", clientId, PeerA);
+        chat.Ingest(new DecryptedDirectMessage(Guid.NewGuid(), serverConvId, PeerA, PeerB, "Me", "hi bob", Now, clientId, IsLocalEcho: true));
+        await store.FlushAsync();
+
+        var reloaded = new ChatStateService(store: new ChatPersistenceStore(kv, new FixedSecretKeyProvider()));
+        await reloaded.HydrateAsync();
+
+        Assert.Equal(serverConvId, Assert.Single(reloaded.Conversations).ConversationId);
+        Assert.Equal("hi bob", Assert.Single(reloaded.MessagesFor(serverConvId)).Plaintext);
+    }
+
+    [Fact]
     public async Task Eviction_removes_only_confirmed_rows_older_than_the_cutoff_and_clear_all_removes_everything()
     {
         var kv = new InMemoryBrowserKv();
