@@ -127,6 +127,13 @@ public sealed class SignalSessionManager : IDisposable
             me.RegistrationId);
     }
 
+    /// <summary>Forgets the session with the peer device, so the next send to it starts a new one.</summary>
+    public void ForgetSession(Guid peerDeviceId)
+    {
+        ThrowIfView();
+        lock (_sync) _sessions.Remove(peerDeviceId);
+    }
+
     /// <summary>Runs X3DH as responder for <paramref name="init"/>, consuming the one-time prekey it names, and stores the session.</summary>
     public async Task AcceptSessionAsync(Guid senderDeviceId, X3dhInitialMessage init, CancellationToken ct = default)
     {

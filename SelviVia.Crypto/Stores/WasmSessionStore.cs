@@ -29,5 +29,13 @@ public sealed class WasmSessionStore : WasmStoreBase
         EnqueueWrite(() => Kv.PutStringAsync(key, Cipher.EncryptString(json)));
     }
 
+    /// <summary>Drops the peer's session and queues the deletion of its row.</summary>
+    internal void Remove(Guid peer)
+    {
+        _sessions.Remove(peer);
+        var key = Prefix + peer.ToString("D");
+        EnqueueWrite(() => Kv.RemoveAsync(key));
+    }
+
     internal Dictionary<Guid, SessionState> CloneAll() => _sessions.ToDictionary(p => p.Key, p => p.Value.Clone());
 }

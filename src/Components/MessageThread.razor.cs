@@ -59,6 +59,8 @@ public class MessageThread : ComponentBase, IAsyncDisposable
     // completes.
     private readonly System.Collections.Generic.HashSet<string> _inlinePreviewLoading = new();
     private readonly System.Collections.Generic.Dictionary<string, string> _inlinePreviewUrls = new();
+    // Set by DisposeAsync; a preview that finishes loading after it is revoked at once.
+    private bool _disposed;
 
     // PR-C-ui: 20 MB hard cap, so a user can't exhaust the browser tab's
     // memory by trying to attach a huge file. The cap is checked twice: once
@@ -1104,6 +1106,11 @@ public class MessageThread : ComponentBase, IAsyncDisposable
             // A null URL means the JS side could not create a blob URL, and the bubble simply
             // keeps showing only the card.
             if (url is null) { return; }
+            if (_disposed)
+            {
+                await ChatAttachmentsJsInterop.RevokeBlobUrlAsync(JS, LoggerFactory.CreateLogger("ChatAttachments.Revoke"), url);
+                return;
+            }
 
             _inlinePreviewUrls[bubbleKey] = url;
             // The continuation after the JS and REST awaits is not guaranteed to run on the
@@ -1126,6 +1133,7 @@ public class MessageThread : ComponentBase, IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         State.OnChanged -= HandleChanged;
+        _disposed = true;
         // PR-17-img: revoke any cached blob URLs so closing the thread
         // doesn't leave live blob URLs behind.
         if (_inlinePreviewUrls.Count > 0)

@@ -153,7 +153,7 @@ public class Contacts : ComponentBase
                 return;
             }
 
-            if (_contacts.Count == 0)
+            if (!_contacts.Any(x => !x.IsBlocked))
             {
                 tab.OpenElement(57, "div");
                 tab.AddAttribute(58, "class", "contacts-empty");
@@ -184,8 +184,6 @@ public class Contacts : ComponentBase
 
             tab.OpenElement(74, "div");
             tab.AddAttribute(75, "class", "contact-list");
-            // The empty check above counts blocked entries as well, so if every contact is blocked
-            // this tab draws an empty list instead of the "No contacts yet" message.
             foreach (var contact in _contacts.Where(x => !x.IsBlocked))
             {
                 tab.OpenElement(76, "div");
@@ -805,12 +803,15 @@ public class Contacts : ComponentBase
         try
         {
             var success = await Chat.UnblockContactAsync(contact.Id);
-            // When the server returns false, this method gives no notification at all. Only an
-            // exception produces a message.
+            // As with block: a reload on success, a warning on false.
             if (success)
             {
                 await LoadContactsAsync();
                 Notifications.Notify(NotificationSeverity.Info, "Unblocked", duration: 2500);
+            }
+            else
+            {
+                Notifications.Notify(NotificationSeverity.Warning, "Unblock failed", "Server rejected the request.", duration: 4000);
             }
         }
         catch (Exception ex)
@@ -836,12 +837,16 @@ public class Contacts : ComponentBase
         try
         {
             var success = await Chat.RemoveContactAsync(contact.Id);
-            // The same as with unblock: false from the server is silent, and the row stays because
-            // no reload happens.
+            // The same as with unblock: on false the row stays, as no reload happens, and a warning
+            // is shown.
             if (success)
             {
                 await LoadContactsAsync();
                 Notifications.Notify(NotificationSeverity.Info, "Contact removed", duration: 2500);
+            }
+            else
+            {
+                Notifications.Notify(NotificationSeverity.Warning, "Remove failed", "Server rejected the request.", duration: 4000);
             }
         }
         catch (Exception ex)
@@ -868,7 +873,8 @@ public class Contacts : ComponentBase
 
     private async Task DoFindAsync()
     {
-        if (string.IsNullOrWhiteSpace(_findInput))
+        // A lookup still running is not overlapped by a second Enter.
+        if (string.IsNullOrWhiteSpace(_findInput) || _findBusy)
         {
             return;
         }

@@ -239,16 +239,25 @@ public sealed class ChatHubConnection : IAsyncDisposable
         var resolvedClientMessageId = clientMessageId ?? Guid.NewGuid();
         var label = string.IsNullOrEmpty(senderLabel) ? "Me" : senderLabel;
 
-        await _hub.SendAsync(
-            "SendDirectMessage",
-            senderDeviceId,
-            peerDeviceId,
-            encrypted,
-            header,
-            label,
-            resolvedClientMessageId,
-            x3dhInitialMessageJson,
-            ct).ConfigureAwait(false);
+        try
+        {
+            await _hub.SendAsync(
+                "SendDirectMessage",
+                senderDeviceId,
+                peerDeviceId,
+                encrypted,
+                header,
+                label,
+                resolvedClientMessageId,
+                x3dhInitialMessageJson,
+                ct).ConfigureAwait(false);
+        }
+        catch when (x3dhInitialMessageJson is not null)
+        {
+            // The peer never got the X3DH start: forget the new session, so the next send starts again.
+            _sessions.ForgetSession(peerDeviceId);
+            throw;
+        }
 
         return new DirectSendResult(resolvedClientMessageId, senderDeviceId, encrypted, header, x3dhInitialMessageJson);
     }
@@ -339,9 +348,8 @@ public sealed class ChatHubConnection : IAsyncDisposable
         if (peerDeviceIds.Contains(senderDeviceId))
             throw new ArgumentException("peerDeviceIds must NOT include the sender's own current device — exclude it before calling. Sender's *other* devices that are group members should be included so multi-device sync works.", nameof(peerDeviceIds));
 
-        // Envelopes are built before the connection check, so sessions for new peers may be
-        // bootstrapped and ratchets advanced even when the send later throws for a disconnected
-        // hub.
+        // Envelopes are built before the connection check, so ratchets may advance even when the
+        // send later throws for a disconnected hub; sessions bootstrapped for it are forgotten then.
         var build = await BuildGroupEnvelopesAsync(plaintext, peerDeviceIds, userGroupId, ct).ConfigureAwait(false);
         var resolvedClientMessageId = clientMessageId ?? Guid.NewGuid();
         var label = string.IsNullOrEmpty(senderLabel) ? "Me" : senderLabel;
@@ -357,19 +365,30 @@ public sealed class ChatHubConnection : IAsyncDisposable
             return new GroupSendResult(resolvedClientMessageId, senderDeviceId, [], build.MissingPrekey, build.Failed, false);
         }
 
-        if (_hub is null || _hub.State != HubConnectionState.Connected)
-            throw new InvalidOperationException("Chat hub is not connected. Call ConnectAsync() before sending.");
+        try
+        {
+            if (_hub is null || _hub.State != HubConnectionState.Connected)
+                throw new InvalidOperationException("Chat hub is not connected. Call ConnectAsync() before sending.");
 
-        // One hub call carries every per-recipient envelope; the client message id is shared
-        // across all of them.
-        await _hub.SendAsync(
-            "SendUserGroupMessage",
-            userGroupId,
-            senderDeviceId,
-            build.Envelopes,
-            label,
-            resolvedClientMessageId,
-            ct).ConfigureAwait(false);
+            // One hub call carries every per-recipient envelope; the client message id is shared
+            // across all of them.
+            await _hub.SendAsync(
+                "SendUserGroupMessage",
+                userGroupId,
+                senderDeviceId,
+                build.Envelopes,
+                label,
+                resolvedClientMessageId,
+                ct).ConfigureAwait(false);
+        }
+        catch
+        {
+            // Peers bootstrapped for this send never got their X3DH start: forget those sessions,
+            // so the next send starts them again.
+            foreach (var envelope in build.Envelopes.Where(e => e.X3dhInitialMessageJson is not null))
+                _sessions.ForgetSession(envelope.RecipientDeviceId);
+            throw;
+        }
 
         // Only recipients that got an envelope count as delivered; missing-prekey and failed peers
         // are reported separately.
@@ -817,8 +836,8 @@ public sealed class ChatHubConnection : IAsyncDisposable
         // any out-of-order rows still decrypt.
         foreach (var dto in rows.OrderBy(r => r.SentAt))
         {
-            // Cancellation here escapes the method with the conversation still tagged, so later
-            // calls return an empty list for it.
+            // Cancellation drops the tag before it escapes, so the next select loads the history again.
+            if (ct.IsCancellationRequested) _historyLoaded.Remove(conversationId);
             ct.ThrowIfCancellationRequested();
 
             // Our own outgoing rows aren't decrypted — surface them as local

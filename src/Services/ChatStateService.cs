@@ -860,13 +860,18 @@ public sealed partial class ChatStateService
 
         try
         {
-            // Re-issue with the SAME clientMessageId.
-            await _hub.SendDirectMessageAsync(
-                peerDeviceId: summary.PeerDeviceId,
-                plaintext: flipped.Plaintext ?? string.Empty,
-                senderLabel: null,
-                clientMessageId: clientMessageId,
-                ct: ct).ConfigureAwait(false);
+            // Re-issue with the SAME clientMessageId; an attachment bubble goes again as its file
+            // payload, with its text as the caption.
+            await (flipped.Attachment is { } attachment
+                ? _hub.SendDirectAttachmentAsync(summary.PeerDeviceId, attachment,
+                    string.IsNullOrEmpty(flipped.Plaintext) ? null : flipped.Plaintext,
+                    senderLabel: null, clientMessageId: clientMessageId, ct: ct)
+                : _hub.SendDirectMessageAsync(
+                    peerDeviceId: summary.PeerDeviceId,
+                    plaintext: flipped.Plaintext ?? string.Empty,
+                    senderLabel: null,
+                    clientMessageId: clientMessageId,
+                    ct: ct)).ConfigureAwait(false);
             return true;
         }
         catch (Exception ex)
@@ -1034,12 +1039,10 @@ public sealed partial class ChatStateService
     /// </summary>
     public void IngestHistoryRow(DecryptedDirectMessage msg)
     {
-        // Local echoes and rows without plaintext are not part of the
+        // Local echoes and rows with neither text nor an attachment are not part of the
         // history merge.
         if (msg.IsLocalEcho) { return; }
-        // Attachment-only rows have null Plaintext and are skipped here, unlike live Ingest. The
-        // bubble built below carries no Attachment either.
-        if (msg.Plaintext is null) { return; }
+        if (msg.Plaintext is null && msg.Attachment is null) { return; }
 
         var convId = msg.ConversationId;
         if (!_messagesByConversation.TryGetValue(convId, out var list))
@@ -1053,15 +1056,21 @@ public sealed partial class ChatStateService
             return;
         }
 
+        var plaintext = msg.Plaintext ?? string.Empty;
         var bubble = new MessageBubble(
             MessageId: msg.MessageId,
             ClientMessageId: msg.ClientMessageId,
             SenderDeviceId: msg.SenderDeviceId,
             SenderLabel: msg.SenderLabel,
-            Plaintext: msg.Plaintext,
+            Plaintext: plaintext,
             SentAt: msg.SentAt,
             Status: MessageStatus.Received,
-            IsOwn: false);
+            IsOwn: false,
+            Attachment: msg.Attachment);
+        // The same preview as live Ingest: the text, else the file name.
+        var rowPreview = !string.IsNullOrEmpty(plaintext)
+            ? TruncatePreview(plaintext)
+            : (msg.Attachment is not null ? TruncatePreview("📎 " + msg.Attachment.FileName) : string.Empty);
 
         // History rows are always filed as inbound (IsOwn false, Received), including rows this
         // device sent. Those then count toward read receipts and never reach ReadByPeer.
@@ -1080,7 +1089,7 @@ public sealed partial class ChatStateService
             // backfilled 10:00 row leaves both the preview and LastActivityAt as they were.
             var latest = msg.SentAt > conv.LastActivityAt ? msg.SentAt : conv.LastActivityAt;
             var preview = msg.SentAt > conv.LastActivityAt
-                ? TruncatePreview(msg.Plaintext)
+                ? rowPreview
                 : conv.LastMessagePreview;
             _byConversation[convId] = conv with { LastActivityAt = latest, LastMessagePreview = preview };
         }
@@ -1092,7 +1101,7 @@ public sealed partial class ChatStateService
                 ConversationId: convId,
                 PeerDeviceId: msg.SenderDeviceId,
                 PeerLabel: msg.SenderLabel,
-                LastMessagePreview: TruncatePreview(msg.Plaintext),
+                LastMessagePreview: rowPreview,
                 LastActivityAt: msg.SentAt,
                 UnreadCount: 0);
         }

@@ -100,6 +100,19 @@ public class ChatServerTests
         var fetched = await bob.Rest.DownloadAttachmentAsync(atBob.Attachment!.Sha256.ToUpperInvariant());
         Assert.Equal(file, ChatAttachmentCrypto.Decrypt(Convert.FromBase64String(atBob.Attachment.ContentKey), fetched!));
         Assert.Null(await bob.Rest.DownloadAttachmentAsync(new string('0', 64)));
+
+        // Bob goes offline; alice retries a failed attachment-only send, and bob's history
+        // backfill shows it with its attachment.
+        await bob.Hub.DisposeAsync();
+        var aliceState = new ChatStateService(hub: alice.Hub);
+        var cmid = Guid.NewGuid();
+        aliceState.AppendOptimisticAttachment(bob.Device.DeviceId, descriptor, caption: null, cmid, alice.Device.DeviceId);
+        aliceState.MarkSendFailed(cmid, "offline");
+        Assert.True(await aliceState.RetrySendAsync(cmid));
+        var echo = await TestChatClient.WaitForAsync(alice.Direct, m => m.ClientMessageId == cmid);
+        var bobState = new ChatStateService(hub: bob.NewHubConnection());
+        await bobState.SelectAsync(echo.ConversationId);
+        Assert.Equal("note.txt", Assert.Single(bobState.MessagesFor(echo.ConversationId), b => b.ClientMessageId == cmid).Attachment?.FileName);
     }
 
     [Fact]
@@ -123,6 +136,8 @@ public class ChatServerTests
         Assert.Equal(2, peers.Count);
         Assert.Null(await dan.Rest.GetUserGroupAsync(groupId));
 
+        // A send while the hub is down bootstraps no session that the next send would then lack.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => ann.NewHubConnection().SendUserGroupMessageAsync(groupId, "too early", peers));
         var result = await ann.Hub.SendUserGroupMessageAsync(groupId, "hi team", peers);
         Assert.True(result.ServerCallMade);
         Assert.True(await cat.Hub.ConnectAsync());
