@@ -1,1 +1,0 @@
-namespace SelviVia.Client.Services;
