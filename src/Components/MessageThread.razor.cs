@@ -29,7 +29,7 @@ public class MessageThread : ComponentBase, IAsyncDisposable
     [Inject] private ChatStateService State { get; set; } = default!;
 
     private string _composerText = string.Empty;
-    // PR-16: composer for the currently-open group conversation. Stored
+    // Composer for the currently-open group conversation. Stored
     // separately from _composerText so switching from a group thread back to
     // a direct thread doesn't carry the unsent text over.
     private string _groupComposerText = string.Empty;
@@ -38,7 +38,7 @@ public class MessageThread : ComponentBase, IAsyncDisposable
     private RadzenTextArea? _composerRef;
     private readonly System.Collections.Generic.HashSet<Guid> _retrying = new();
 
-    // PR-C: file input. The actual <input type="file"> is rendered hidden by
+    // File input. The actual <input type="file"> is rendered hidden by
     // the InputFile component; the user-visible attach button clicks it via
     // JS interop (see OpenFilePickerAsync).
     // _attaching blocks the attach button while a file is being uploaded so
@@ -46,12 +46,12 @@ public class MessageThread : ComponentBase, IAsyncDisposable
     private readonly string _inputFileId = $"chat-file-{Guid.NewGuid():N}";
     private bool _attaching;
 
-    // PR-C: attachments currently being downloaded, keyed by the bubble key
+    // Attachments currently being downloaded, keyed by the bubble key
     // so a tap on the download card doesn't kick off the same network call
     // repeatedly while the previous one's still pending.
     private readonly System.Collections.Generic.HashSet<string> _downloading = new();
 
-    // PR-17-img: inline image preview for image attachments. Keyed by the
+    // Inline image preview for image attachments. Keyed by the
     // bubble's BubbleKeyFor (MessageId-or-ClientMessageId), same as
     // _downloading. The blob URL is created lazily on first render and
     // revoked in DisposeAsync. _inlinePreviewLoading dedupes concurrent
@@ -62,12 +62,12 @@ public class MessageThread : ComponentBase, IAsyncDisposable
     // Set by DisposeAsync; a preview that finishes loading after it is revoked at once.
     private bool _disposed;
 
-    // PR-C-ui: 20 MB hard cap, so a user can't exhaust the browser tab's
+    // 20 MB hard cap, so a user can't exhaust the browser tab's
     // memory by trying to attach a huge file. The cap is checked twice: once
     // on the file size before opening the stream (cheap reject) and once by
     // the stream's maxAllowedSize while reading.
     private const long MaxAttachmentBytes = 20L * 1024 * 1024;
-    // PR-17-img: skip inline preview for images larger than this. The full
+    // Skip inline preview for images larger than this. The full
     // file still flows through the regular attachment card (user can download
     // it on demand); the preview just doesn't auto-decrypt + render for
     // anything over 2 MB so a 19 MB image doesn't tank the page's memory.
@@ -641,7 +641,7 @@ public class MessageThread : ComponentBase, IAsyncDisposable
             // renders the user-facing summary.
             var result = await State.SendUserGroupMessageAsync(groupId, text);
 
-            // Target 1: the call short-circuited before the server saw a
+            // The call short-circuited before the server saw a
             // request — distinguish "recipients without registered keys"
             // from "no reachable recipients at all".
             if (!result.ServerCallMade)
@@ -665,7 +665,7 @@ public class MessageThread : ComponentBase, IAsyncDisposable
                 return;
             }
 
-            // Target 2: the server accepted the call but some members
+            // The server accepted the call but some members
             // didn't actually receive it — surface as an informational toast.
             if (result.MissingPrekeyRecipients.Count > 0 || result.FailedRecipients.Count > 0)
             {
@@ -680,7 +680,7 @@ public class MessageThread : ComponentBase, IAsyncDisposable
         }
         catch (Exception ex)
         {
-            // Target 3: the orchestration call itself threw. Restore the
+            // The orchestration call itself threw. Restore the
             // composer text unless a failed bubble with the same text already
             // shows the message, and surface a clear toast.
             Logger.LogWarning(ex, "Group send to {GroupId} failed at orchestration layer.", groupId);
@@ -729,7 +729,7 @@ public class MessageThread : ComponentBase, IAsyncDisposable
             // One client message id ties the optimistic bubble, the hub call, MarkSendFailed and a
             // later RetryAsync to the same message.
             var clientMessageId = Guid.NewGuid();
-            // PR-17 optimistic render: show the bubble immediately as Sending,
+            // Optimistic render: show the bubble immediately as Sending,
             // then flip to Failed if the send throws.
             State.AppendOptimistic(peerDeviceId, text, clientMessageId,
                 senderDeviceId: LocalDevice.DeviceId, senderLabel: "Me");
@@ -832,7 +832,7 @@ public class MessageThread : ComponentBase, IAsyncDisposable
         return "…" + s[^8..];
     }
 
-    // PR-C: attachment send/receive handlers.
+    // Attachment send/receive handlers.
 
     private async Task OpenFilePickerAsync()
     {
@@ -1012,7 +1012,7 @@ public class MessageThread : ComponentBase, IAsyncDisposable
         }
     }
 
-    // PR-17-img: shared decrypt path used by both the manual Download click
+    // Shared decrypt path used by both the manual Download click
     // and the inline-preview auto-load. Surfaces the same toasts a manual
     // download would; caller decides what to do with the plaintext (hand to
     // 'save file' vs wrap in a blob URL for an <img src>).
@@ -1083,7 +1083,7 @@ public class MessageThread : ComponentBase, IAsyncDisposable
         }
     }
 
-    // PR-17-img: lazy load entry point for inline image preview. The render
+    // Lazy load entry point for inline image preview. The render
     // path only calls this for image attachments up to
     // InlineImagePreviewCapBytes that have no cached URL yet; the loading set
     // dedupes the rare case where two re-renders happen before the first
@@ -1134,7 +1134,7 @@ public class MessageThread : ComponentBase, IAsyncDisposable
     {
         State.OnChanged -= HandleChanged;
         _disposed = true;
-        // PR-17-img: revoke any cached blob URLs so closing the thread
+        // Revoke any cached blob URLs so closing the thread
         // doesn't leave live blob URLs behind.
         if (_inlinePreviewUrls.Count > 0)
         {
@@ -1229,7 +1229,7 @@ public class MessageThread : ComponentBase, IAsyncDisposable
         white-space: pre-wrap;
     }
 
-    /* PR-16: per-sender attribution above an inbound group bubble. Direct
+    /* Per-sender attribution above an inbound group bubble. Direct
        threads never render this — the conv header already names the peer. */
     .bubble-sender {
         font-size: 0.75rem;
@@ -1308,7 +1308,7 @@ public class MessageThread : ComponentBase, IAsyncDisposable
         flex: 1 1 auto;
     }
 
-    /* PR-C: attachment card inside an outbound or inbound bubble. Uses the
+    /* Attachment card inside an outbound or inbound bubble. Uses the
        bubble's existing background tint so it visually nests; the icon left,
        filename + size middle, action icon right. Hover state lifts the
        background slightly so the whole card reads as a clickable surface. */

@@ -13,7 +13,7 @@ namespace SelviVia.Client.Services;
 public static class ChatExportHtmlWriter
 {
     /// <summary>
-    /// Foundation seam: writes the HTML transcript + completeness page into an open <see cref="ChatExportFileBuilder"/>.
+    /// Writes the HTML transcript + completeness page into an open <see cref="ChatExportFileBuilder"/>.
     /// The page is self-contained — inline CSS only, no script, no external references.
     /// </summary>
     internal static async Task WriteAsync(ChatExportDocument document, ChatExportFileBuilder sink, IProgress<string>? progress = null, CancellationToken ct = default)
@@ -337,7 +337,7 @@ public static class ChatExportJsonWriter
     };
 
     /// <summary>
-    /// Foundation seam: serializes the document into an open <see cref="ChatExportFileBuilder"/>.
+    /// Serializes the document into an open <see cref="ChatExportFileBuilder"/>.
     /// </summary>
     internal static async Task WriteAsync(ChatExportDocument document, ChatExportFileBuilder sink, CancellationToken ct = default)
     {

@@ -10,7 +10,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 namespace SelviVia.Client.Services
 {
     /// <summary>
-    /// The phase-2 export: assembles the local store's three partitions with a per-conversation probe of
+    /// The export: assembles the local store's three partitions with a per-conversation probe of
     /// the server's immutable history, then writes two files — the full JSON data file
     /// and a bundled, self-contained HTML transcript.
     ///
