@@ -9,7 +9,7 @@ public sealed record ChatPersistenceOptions
 {
     /// <summary>
     /// Maximum age a persisted message can reach before it is dropped by
-    /// <see cref="ChatHistoryService.EnforceRetentionAsync"/>. <see langword="null"/>
+    /// <see cref="ChatStateService.HydrateAsync"/>. <see langword="null"/>
     /// means "keep forever" — the user has either explicitly chosen it or no
     /// preference has been stored yet, which defaults to forever.
     /// </summary>

@@ -7,7 +7,7 @@ namespace SelviVia.Client.Services;
 /// <summary>
 /// Encrypted local storage for the message-retention setting that mirrors the
 /// server-side <c>UserPreferences.MaxMessageAgeDays</c>. Stored under its own
-/// key so it survives reboot independently of <see cref="ChatHistoryService"/>'s
+/// key so it survives reboot independently of <see cref="ChatPersistenceStore"/>'s
 /// per-conversation blob updates, and we can distinguish "explicit Forever" from
 /// "no preference" (the latter defaults to forever, the former also resolves to
 /// forever but stops the hub's retention logic from re-fetching after every
