@@ -281,7 +281,7 @@ public class Contacts : ComponentBase
                 {
                     row.OpenComponent<RadzenTextBox>(139);
                     row.AddComponentParameter(140, "Placeholder", "Username");
-                    row.AddComponentParameter(141, "MaxLength", (long?)120L);
+                    row.AddComponentParameter(141, "MaxLength", 120L);
                     row.AddComponentParameter(142, "Style", "flex:1;");
                     row.AddComponentParameter(143, "onkeydown",
                         EventCallback.Factory.Create<KeyboardEventArgs>(this, OnFindKeyDown));

@@ -610,9 +610,9 @@ public class Settings : ComponentBase
         {
             // Only the exact presets 7, 30 and 90 map to their radio items; any other positive
             // count, such as 14 or 45, maps to Custom with that number kept in the numeric input.
-            case > 0 and 7: customDays = 7; return RetentionChoice.Days7;
-            case > 0 and 30: customDays = 30; return RetentionChoice.Days30;
-            case > 0 and 90: customDays = 90; return RetentionChoice.Days90;
+            case 7: customDays = 7; return RetentionChoice.Days7;
+            case 30: customDays = 30; return RetentionChoice.Days30;
+            case 90: customDays = 90; return RetentionChoice.Days90;
             // The days value is non-null here because the > 0 pattern only matches a value.
             case > 0: customDays = days!.Value; return RetentionChoice.Custom;
             // Null, zero and negative counts all land on Off. The custom input is reset to 14 so

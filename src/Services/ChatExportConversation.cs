@@ -6,13 +6,13 @@ namespace SelviVia.Client.Services;
 /// </summary>
 public sealed record ChatExportConversation(
     ChatExportConversationKind Kind,
-    System.Guid Id,
+    Guid Id,
     string Label,
-    System.Nullable<System.Guid> PeerDeviceId,
-    System.Nullable<System.Guid> PeerUserId,
-    System.Nullable<System.DateTime> LastActivityAtUtc,
-    System.Collections.Generic.IReadOnlyList<ChatExportMessage> Messages,
-    System.Collections.Generic.IReadOnlyList<ChatExportGap> Gaps,
+    Guid? PeerDeviceId,
+    Guid? PeerUserId,
+    DateTime? LastActivityAtUtc,
+    IReadOnlyList<ChatExportMessage> Messages,
+    IReadOnlyList<ChatExportGap> Gaps,
     int MessagesExported,
     int MessagesNotExported,
     int AttachmentsNotExported);

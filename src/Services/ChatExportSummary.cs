@@ -10,4 +10,4 @@ public sealed record ChatExportSummary(
     int MessagesNotExported,
     int AttachmentsNotExported,
     bool IsComplete,
-    System.Collections.Generic.IReadOnlyList<ChatExportGapTally> GapsByKind);
+    IReadOnlyList<ChatExportGapTally> GapsByKind);

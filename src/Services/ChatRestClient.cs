@@ -443,10 +443,9 @@ public sealed class ChatRestClient : IChatKeyServerClient {
 			// from parsing, including an empty body, falls back to a synthetic failure result that
 			// carries the status code.
 			try {
-				var parsed = JsonSerializer.Deserialize<ContactInviteAcceptResult>(body, JsonOptions);
 				// Deserialize returns null for a literal "null" body, so this method can return
 				// null on a non-2xx response as well as when the user isn't signed in.
-				return parsed;
+				return JsonSerializer.Deserialize<ContactInviteAcceptResult>(body, JsonOptions);
 			} catch {
 				return new ContactInviteAcceptResult(false, null, null, $"HTTP {(int)resp.StatusCode}");
 			}
@@ -503,10 +502,9 @@ public sealed class ChatRestClient : IChatKeyServerClient {
 
 		var baseUrl = _options.ApiBaseUrl.TrimEnd('/');
 		var relative = relativePath.TrimStart('/');
-		var req = new HttpRequestMessage(method, baseUrl + "/" + relative) {
+		return new HttpRequestMessage(method, baseUrl + "/" + relative) {
 			Headers = { Authorization = new AuthenticationHeaderValue("Bearer", token) }
 		};
-		return req;
 	}
 
 	/// <summary>

@@ -670,7 +670,7 @@ public sealed partial class ChatStateService
             SenderLabel: msg.SenderLabel,
             Plaintext: plaintext,
             SentAt: msg.SentAt,
-            Status: msg.Attachment is null ? MessageStatus.Received : MessageStatus.Received,
+            Status: MessageStatus.Received,
             IsOwn: false,
             Attachment: msg.Attachment);
         list.Add(bubble);
@@ -945,8 +945,8 @@ public sealed partial class ChatStateService
     {
         // Counts are taken before clearing so OnChanged fires only when there was something to
         // remove.
-        var it = _messagesByConversation.Count;
-        var ic = _byConversation.Count;
+        var messageListCount = _messagesByConversation.Count;
+        var conversationCount = _byConversation.Count;
 
         _messagesByConversation.Clear();
         _byConversation.Clear();
@@ -983,7 +983,7 @@ public sealed partial class ChatStateService
             }
         }
 
-        if (it > 0 || ic > 0)
+        if (messageListCount > 0 || conversationCount > 0)
         {
             OnChanged?.Invoke();
         }
@@ -1275,8 +1275,8 @@ public sealed partial class ChatStateService
     /// <see cref="SendUserGroupMessageAsync"/>'s recipient resolution.
     /// Deduplicated by deviceId, preserving first-seen order.
     /// </summary>
-    internal static System.Collections.Generic.IReadOnlyList<Guid> FlattenGroupRecipients(
-        System.Collections.Generic.IReadOnlyList<UserGroupMemberDto> members,
+    internal static IReadOnlyList<Guid> FlattenGroupRecipients(
+        IReadOnlyList<UserGroupMemberDto> members,
         Guid ourDeviceId)
     {
         var seen = new HashSet<Guid>();
@@ -1503,7 +1503,7 @@ public sealed partial class ChatStateService
 
         var recipientDeviceIds = FlattenGroupRecipients(detail.Members, ourDeviceId);
         // With no peer devices, no bubble is appended and no server call is made. The result
-        // reports ContentId Guid.Empty and ServerCallMade false.
+        // reports ClientMessageId Guid.Empty and ServerCallMade false.
         if (recipientDeviceIds.Count == 0)
         {
             // No peer devices besides our own: nothing to send.
