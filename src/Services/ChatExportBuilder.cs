@@ -100,8 +100,8 @@ public static class ChatExportBuilder
             GapsByKind: Tally(exportGaps.Concat(conversations.SelectMany(c => c.Gaps)).ToList()));
 
         return new ChatExportDocument(
-            "selvivia.client-export",
-            1,
+            ChatExportDocument.FormatName,
+            ChatExportDocument.CurrentFormatVersion,
             generatedAtUtc,
             SourceStack: "SelviVia legacy stack (C# server + Blazor WASM module)",
             deviceId,
