@@ -36,7 +36,7 @@ public class MessageThread : ComponentBase, IAsyncDisposable
     private bool _sending;
     private ElementReference _bodyRef;
     private RadzenTextArea? _composerRef;
-    private readonly System.Collections.Generic.HashSet<Guid> _retrying = new();
+    private readonly HashSet<Guid> _retrying = new();
 
     // File input. The actual <input type="file"> is rendered hidden by
     // the InputFile component; the user-visible attach button clicks it via
@@ -49,7 +49,7 @@ public class MessageThread : ComponentBase, IAsyncDisposable
     // Attachments currently being downloaded, keyed by the bubble key
     // so a tap on the download card doesn't kick off the same network call
     // repeatedly while the previous one's still pending.
-    private readonly System.Collections.Generic.HashSet<string> _downloading = new();
+    private readonly HashSet<string> _downloading = new();
 
     // Inline image preview for image attachments. Keyed by the
     // bubble's BubbleKeyFor (MessageId-or-ClientMessageId), same as
@@ -57,8 +57,8 @@ public class MessageThread : ComponentBase, IAsyncDisposable
     // revoked in DisposeAsync. _inlinePreviewLoading dedupes concurrent
     // decrypt+blob-create calls when re-renders fire before the first one
     // completes.
-    private readonly System.Collections.Generic.HashSet<string> _inlinePreviewLoading = new();
-    private readonly System.Collections.Generic.Dictionary<string, string> _inlinePreviewUrls = new();
+    private readonly HashSet<string> _inlinePreviewLoading = new();
+    private readonly Dictionary<string, string> _inlinePreviewUrls = new();
     // Set by DisposeAsync; a preview that finishes loading after it is revoked at once.
     private bool _disposed;
 

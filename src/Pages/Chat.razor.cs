@@ -48,7 +48,7 @@ namespace SelviVia.Client.Pages;
 /// </summary>
 [Authorize]
 [Route("/chat")]
-public class Index : ComponentBase, System.IAsyncDisposable
+public class Index : ComponentBase, IAsyncDisposable
 {
     [Inject] private ILogger<Index> Logger { get; set; } = null!;
     [Inject] private IJSRuntime JS { get; set; } = null!;
@@ -234,7 +234,7 @@ public class Index : ComponentBase, System.IAsyncDisposable
     /// Clears the stale <c>passport_tokens</c> blob from localStorage and
     /// triggers a passport-auth round-trip.
     /// </summary>
-    private async System.Threading.Tasks.Task BeginSignInAsync()
+    private async Task BeginSignInAsync()
     {
         // Guards against a second click while the first sign-in is still in flight; the button
         // also shows IsBusy from the same flag.
@@ -248,7 +248,7 @@ public class Index : ComponentBase, System.IAsyncDisposable
             {
                 await JS.InvokeVoidAsync("localStorage.removeItem", "passport_tokens");
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Logger.LogWarning(ex, "Failed to clear stale passport_tokens before sign-in.");
             }
@@ -275,12 +275,12 @@ public class Index : ComponentBase, System.IAsyncDisposable
         }
     }
 
-    protected override async System.Threading.Tasks.Task OnInitializedAsync()
+    protected override async Task OnInitializedAsync()
     {
         await CheckAsync();
     }
 
-    private async System.Threading.Tasks.Task CheckAsync()
+    private async Task CheckAsync()
     {
         // Every re-check starts from the spinner state, so a "Try again" from BackendUnreachable
         // shows progress before the probe runs.
@@ -360,7 +360,7 @@ public class Index : ComponentBase, System.IAsyncDisposable
     /// the way out so the offline banner is rendered iff the hub is
     /// still down after this call.
     /// </summary>
-    private async System.Threading.Tasks.Task ConnectHubAsync()
+    private async Task ConnectHubAsync()
     {
         // Set before the attempt so that, whatever the outcome, the banner condition reflects the
         // connection state after this first try; before it, the banner stays hidden even though
@@ -376,7 +376,7 @@ public class Index : ComponentBase, System.IAsyncDisposable
                 Logger.LogInformation("Chat hub did not connect — leaving offline banner up.");
             }
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             Logger.LogWarning(ex, "Chat hub connect threw — surface as offline.");
         }
@@ -400,7 +400,7 @@ public class Index : ComponentBase, System.IAsyncDisposable
     /// the chat-list title on first-start, and <c>?user=&lt;userId&gt;</c>
     /// seeds the peer's user id.
     /// </summary>
-    private async System.Threading.Tasks.Task TryApplyPeerQueryAsync()
+    private async Task TryApplyPeerQueryAsync()
     {
         try
         {
@@ -413,7 +413,7 @@ public class Index : ComponentBase, System.IAsyncDisposable
             // Guid.Empty is rejected along with unparseable values, so a peer of all zeros never
             // starts a conversation. A repeated peer parameter yields several values and the cast
             // joins them with commas, which fails to parse.
-            if (!System.Guid.TryParse((string?)raw, out var peerWallet) || peerWallet == System.Guid.Empty)
+            if (!Guid.TryParse((string?)raw, out var peerWallet) || peerWallet == Guid.Empty)
             {
                 Logger.LogDebug("Ignoring /chat?peer={Raw} — not a valid GUID.", raw.ToString());
                 return;
@@ -426,10 +426,10 @@ public class Index : ComponentBase, System.IAsyncDisposable
                 // not null.
                 label = l.ToString();
             }
-            System.Guid? peerUserId = null;
+            Guid? peerUserId = null;
             // An invalid or empty user id leaves peerUserId null; the conversation is still
             // started from the wallet id alone.
-            if (query.TryGetValue("user", out var u) && System.Guid.TryParse((string?)u, out var uid) && uid != System.Guid.Empty)
+            if (query.TryGetValue("user", out var u) && Guid.TryParse((string?)u, out var uid) && uid != Guid.Empty)
             {
                 peerUserId = uid;
             }
@@ -444,24 +444,24 @@ public class Index : ComponentBase, System.IAsyncDisposable
                 ForceLoad = false,
             });
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             Logger.LogWarning(ex, "Failed to apply ?peer= deep-link on /chat.");
         }
     }
 
-    private System.Threading.Tasks.Task HandleHubMessage(DecryptedDirectMessage msg)
+    private Task HandleHubMessage(DecryptedDirectMessage msg)
     {
         // Hand the message to the state service on the renderer's context.
         return InvokeAsync(() => State.Ingest(msg));
     }
 
-    private System.Threading.Tasks.Task HandleGroupHubMessage(DecryptedGroupMessage msg)
+    private Task HandleGroupHubMessage(DecryptedGroupMessage msg)
     {
         return InvokeAsync(() => State.IngestGroup(msg));
     }
 
-    private System.Threading.Tasks.Task HandlePeerRead(PeerReadEvent evt)
+    private Task HandlePeerRead(PeerReadEvent evt)
     {
         // Mark the local outgoing bubble as read by the peer.
         return InvokeAsync(() => State.MarkBubbleReadByPeer(evt.MessageId));
@@ -470,7 +470,7 @@ public class Index : ComponentBase, System.IAsyncDisposable
     /// <summary>
     /// Typing indicator from the peer. Hands off to the state service.
     /// </summary>
-    private System.Threading.Tasks.Task HandleTypingIndicator(TypingIndicatorEvent evt)
+    private Task HandleTypingIndicator(TypingIndicatorEvent evt)
     {
         return InvokeAsync(() => State.IngestTypingIndicator(evt));
     }
@@ -478,7 +478,7 @@ public class Index : ComponentBase, System.IAsyncDisposable
     /// <summary>
     /// Only detaches the handlers; the hub connection itself is not closed here.
     /// </summary>
-    public System.Threading.Tasks.ValueTask DisposeAsync()
+    public ValueTask DisposeAsync()
     {
         if (_hubSubscribed)
         {
@@ -488,7 +488,7 @@ public class Index : ComponentBase, System.IAsyncDisposable
             Hub.OnTypingIndicatorReceived -= HandleTypingIndicator;
             _hubSubscribed = false;
         }
-        return System.Threading.Tasks.ValueTask.CompletedTask;
+        return ValueTask.CompletedTask;
     }
 
     /// <summary>
